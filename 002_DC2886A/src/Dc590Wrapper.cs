@@ -19,7 +19,7 @@ namespace DC2886A
             string description = "";
             string identifier = "";
             iStartTime = 0;
-            while (Ftdi.FindController2(ref iStartTime, ControllerType.FtdiController, out description, out identifier))
+            while (Ftdi.FindController2(ref iStartTime, ControllerType.DC590, out description, out identifier))
             {
                 try
                 {
