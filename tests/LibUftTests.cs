@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using DC2886A;
 using LibUFT;
 using Xunit;
@@ -70,6 +71,10 @@ namespace Tests
             Assert.Null(Ftdi.Open("P2"));
             Assert.True(Ftdi.Reset("P1"));
             Ftdi port = Ftdi.Open("P1");
+            // The port takes the value of the handle Reset closed; Reset's object must not close it
+            // again.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             port.SendString("i");
             Assert.StartsWith("USBSPI", System.Text.Encoding.ASCII.GetString(port.ReadAll()));
             port.SendString("Z");
@@ -79,6 +84,10 @@ namespace Tests
             Assert.Empty(port.ReadAll());
             port.Close();
             Assert.Throws<HardwareException>(() => port.Read(new byte[1]));
+            // A device that does not answer 'Z' does not hold Flush.
+            Devices("other:O1");
+            using (Ftdi other = Ftdi.Open("O1"))
+                Assert.True(Task.Run(() => other.Flush()).Wait(5000));
         }
 
         [Fact]

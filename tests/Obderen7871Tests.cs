@@ -23,6 +23,7 @@ namespace Tests
             Assert.Equal(0x0B, chip.readPec(0x10, new byte[] { 0x06 }));
             // A negative value goes out as its two's complement byte, with the PEC of that byte.
             Assert.Equal(new byte[] { 0xFB, chip.readPec(0x10, new byte[] { 0xFB }) }, chip.completeWrite(0x10, -5));
+            Assert.Equal(new byte[] { 0xC8, chip.readPec(0x10, new byte[] { 0xC8 }) }, chip.completeWrite(0x10, 200));
         }
 
         [Theory]

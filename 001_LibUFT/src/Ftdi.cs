@@ -583,10 +583,12 @@ namespace LibUFT
                                 break;
                             }
                         }
-                        // Reached when the user string did not match, or when a DC590 was wanted
-                        // but its ID check failed. The DC590 check below still runs, and its getID
-                        // call may reset the controller.
-                        FT_Close(pHandle);
+                        // The port was closed above when the user string matched, and is closed
+                        // here when it did not. When a DC590 was wanted but its ID check failed,
+                        // the DC590 check below still runs, and its getID call may reset the
+                        // controller.
+                        else
+                            FT_Close(pHandle);
                     }
                     // End Linduino One check
                     if (wantsDc590 && id == CTLID590)
@@ -688,7 +690,7 @@ namespace LibUFT
 
             if (FT_SetTimeouts(f.handle, readTimeOut, writeTimeOut) != 0)
             {
-                FT_Close(f.handle);
+                f.Dispose();
                 return null;
             }
             return f;
@@ -764,6 +766,7 @@ namespace LibUFT
         /// <param name="timeout">The new timeout in milliseconds</param>
         public void SetTimeout(int timeout)
         {
+            readTimeOut = writeTimeOut = (UInt32)timeout;
             FT_SetTimeouts(handle, (UInt32)timeout, (UInt32)timeout);
         }
 
@@ -902,8 +905,8 @@ namespace LibUFT
             // 'Z' 'Ã–' Response: "hi\n", which takes 50 ms to transmit @ 9600 baud
             // Here we actually read the 'Z' response which is preceded by 2 characters
             uint bytesWritten = 0;
-            // Flush sets short timeouts for itself, then restores the values saved by Open at the
-            // end.
+            // Flush sets short timeouts for itself, then restores the values saved by Open or
+            // SetTimeout at the end.
             if (FT_SetTimeouts(handle, 50, 50) != 0)
                 throw new HardwareException("Error setting timeouts during flush");
 
@@ -915,11 +918,15 @@ namespace LibUFT
             uint amtInRx = 0;
             uint amtInTx = 0;
             uint evStatus = 0;
-            // Polls without sleeping until at least one byte of the reply has arrived.
+            // Polls every 10 ms until at least one byte of the reply has arrived, for at most 30
+            // polls; a controller that does not answer leaves nothing to read.
+            int polls = 0;
             do
             {
                 FT_GetStatus(handle, ref amtInRx, ref amtInTx, ref evStatus);
-            } while (amtInRx == 0);
+                if (amtInRx == 0)
+                    Thread.Sleep(10);
+            } while (amtInRx == 0 && ++polls < 30);
             do
             {
 
@@ -1007,7 +1014,8 @@ namespace LibUFT
         {
             Ftdi f = Open(serialNum, 100, 50);
             if (f == null) return false;
-            f.Flush();
+            try { f.Flush(); }
+            catch (Exception) { f.Dispose(); throw; }
             IntPtr pHandle = f.handle;
 
             // For the rest of Reset the read timeout is 300 and the write timeout is 50.
@@ -1056,11 +1064,11 @@ namespace LibUFT
                 FT_Read(pHandle, hello, 6, ref bytesWritten);
                 if (Encoding.ASCII.GetString(hello) == "hello\n")
                 {
-                    FT_Close(pHandle);
+                    f.Dispose();
                     return true;
                 }
             }
-            FT_Close(pHandle);
+            f.Dispose();
             return false;
         }
 

@@ -38,8 +38,8 @@ namespace DC2886A
             int pec_cycle = pecCalc8(pec, regAddress);
             byte complete_pec = Convert.ToByte(pecCalc8(pec_cycle, wData));
             
-            // Convert.ToSByte throws when wData is above 127.
-            byte[] data = {(byte)Convert.ToSByte(wData), complete_pec};
+            // A negative value goes out as its two's complement byte.
+            byte[] data = {(byte)wData, complete_pec};
 
             return data;
         }

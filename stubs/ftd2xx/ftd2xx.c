@@ -8,8 +8,10 @@
  * KIND:SERIAL or KIND:SERIAL:BOARDID, KIND one of dc590, linduino, dc718, dc890, rs232, other.
  * ";" is an empty list. Unset, there is one dc590, serial DC590A, carrying the DC2886A board.
  *
- * A controller takes the text commands LibUFT and Dc590Wrapper send (i, I, Z, 0x80, 0x81, M?, x,
- * X, S??, R); its SPI bus holds an OBDEREN7871 with registers 0x01 to 0x0B.
+ * A DC590, Linduino or DC718 takes the text commands LibUFT and Dc590Wrapper send (i, I, Z, 0x80,
+ * 0x81, M?, x, X, S??, R); its SPI bus holds an OBDEREN7871 with registers 0x01 to 0x0B. The other
+ * kinds answer nothing. As with the driver's own handles, a closed handle's value is given out
+ * again.
  *
  * Build: gcc -shared -fPIC -o libftd2xx.so ftd2xx.c -lpthread
  */
@@ -58,7 +60,8 @@ static struct device *devices;
 static int device_count;
 static char *loaded_list;        /* the variable's value the devices were made from */
 static int loaded, loaded_unset;
-static int *handles;             /* handle value h opens device handles[h - 1]; -1 when closed */
+static int *handles;             /* handle value h opens device handles[h - 1]; -1 when closed, */
+                                 /* -2 while open on a device that has left the list */
 static int handle_count;
 
 static void add_device(const char *kind, const char *serial, const char *board)
@@ -87,7 +90,8 @@ static void refresh(void)
     devices = NULL;
     device_count = 0;
     for (int h = 0; h < handle_count; h++)
-        handles[h] = -1;
+        if (handles[h] != -1)
+            handles[h] = -2;
     free(loaded_list);
     loaded_list = strdup(list ? list : "");
     loaded = 1;
@@ -120,9 +124,13 @@ static int open_device(int index, void **handle)
 {
     if (index < 0 || index >= device_count)
         return FT_DEVICE_NOT_FOUND;
-    handles = realloc(handles, (handle_count + 1) * sizeof *handles);
-    handles[handle_count++] = index;
-    *handle = (void *)(intptr_t)handle_count;
+    int h = 0;
+    while (h < handle_count && handles[h] != -1)
+        h++;
+    if (h == handle_count)
+        handles = realloc(handles, ++handle_count * sizeof *handles);
+    handles[h] = index;
+    *handle = (void *)(intptr_t)(h + 1);
     return FT_OK;
 }
 
@@ -191,6 +199,8 @@ static int hex_digit(unsigned char c)
 
 static void command(struct device *d, unsigned char c)
 {
+    if (!d->kind->id_prefix)
+        return;
     if (d->pending == 'M') {
         d->pending = 0;
         return;
@@ -273,7 +283,16 @@ static int open_by_serial(const char *serial, void **handle)
 
 int FT_OpenEx(const char *serial, unsigned flags, void **handle) { (void)flags; LOCKED(open_by_serial(serial, handle)); }
 
-int FT_Close(void *handle) { WITH_DEVICE(handle, handles[(intptr_t)handle - 1] = -1); }
+static int close_handle(void *handle)
+{
+    intptr_t h = (intptr_t)handle;
+    if (h <= 0 || h > handle_count || handles[h - 1] == -1)
+        return FT_INVALID_HANDLE;
+    handles[h - 1] = -1;
+    return FT_OK;
+}
+
+int FT_Close(void *handle) { LOCKED(close_handle(handle)); }
 
 int FT_Write(void *handle, const unsigned char *buffer, unsigned length, unsigned *written)
 {
