@@ -15,18 +15,17 @@ namespace DC2886A
         
         public static Dc590Wrapper Connect(string demoId)
         {
-            int iStartTime;
+            int index = 0;
             string description = "";
-            string identifier = "";
-            iStartTime = 0;
-            while (Ftdi.FindController2(ref iStartTime, ControllerType.DC590, out description, out identifier))
+            string serialNum = "";
+            while (Ftdi.FindController2(ref index, ControllerType.DC590, out description, out serialNum))
             {
                 try
                 {
                     // Only the first 48 characters of the board ID are compared; IDs shorter than
                     // that throw and are skipped by the catch, moving on to the next controller.
-                    if (Ftdi.GetDemoBoardID(identifier).Substring(0, 48) == demoId)
-                        return new Dc590Wrapper(Ftdi.Open(identifier, 100, 50));
+                    if (Ftdi.GetDemoBoardID(serialNum).Substring(0, 48) == demoId)
+                        return new Dc590Wrapper(Ftdi.Open(serialNum, 100, 50));
                 }
                 catch { }
             }

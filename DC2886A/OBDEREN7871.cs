@@ -86,14 +86,14 @@ namespace DC2886A
             // Truncating value*100 keeps two decimals, e.g. 1.257 gives 125; a nonzero last digit
             // means two places are shown.
             Int32 value_100 = Convert.ToInt32((Math.Truncate(decimal.Multiply(value, 100))));
-            int num = value_100 % 10;
-            if (num != 0)
+            int hundredths = value_100 % 10;
+            if (hundredths != 0)
             {
                 thisvalue.DecimalPlaces = 2;
                 return Math.Floor(value * 100) / 100;
             }
-            decimal num2 = value_100 / 10;
-            if (num2 % 10 != 0)
+            decimal value_10 = value_100 / 10;
+            if (value_10 % 10 != 0)
             {
                 thisvalue.DecimalPlaces = 1;
             }
