@@ -35,7 +35,7 @@ namespace DC2886A
 
         public void Dispose()
         {
-            ((IDisposable)ftdi).Dispose();
+            ftdi.Dispose();
         }
 
         public void SetReadTimeout(int timeout)

@@ -24,7 +24,7 @@ namespace DC2886A
             // in that order.
             int pec = 0x41;
             int pec_cycle = pecCalc8(pec, regAddress);
-            return Convert.ToByte(pecCalc8(pec_cycle, Convert.ToInt16(rData[0])));
+            return Convert.ToByte(pecCalc8(pec_cycle, rData[0]));
         }
 
         public int writeConvert(int regAddress)
@@ -85,7 +85,7 @@ namespace DC2886A
             }
             // Truncating value*100 keeps two decimals, e.g. 1.257 gives 125; a nonzero last digit
             // means two places are shown.
-            Int32 value_100 = Convert.ToInt32((Math.Truncate(decimal.Multiply(value, 100))));
+            Int32 value_100 = Convert.ToInt32(Math.Truncate(value * 100));
             int hundredths = value_100 % 10;
             if (hundredths != 0)
             {

@@ -545,7 +545,7 @@ namespace LibUFT
                         IntPtr pHandle = System.IntPtr.Zero;
                         // The return code is not checked. If the open fails, the following calls
                         // receive a zero handle.
-                        FT_Open((UInt32)(index), ref pHandle);
+                        FT_Open((UInt32)index, ref pHandle);
                         StringBuilder ua = new StringBuilder();
                         uint dont_care = 0;
 
@@ -845,7 +845,7 @@ namespace LibUFT
             StringBuilder tpp = new StringBuilder("x");
             // Write form of the address: shifted left one with the low bit 0. For example, address
             // 0x34 is sent as "S68".
-            tpp.Append("S" + ((UInt16)(address) << 1).ToString("X2"));
+            tpp.Append("S" + (address << 1).ToString("X2"));
             foreach (byte b in data)
             {
                 tpp.Append("S" + b.ToString("X2"));
@@ -869,9 +869,9 @@ namespace LibUFT
             // The capacity is only a hint; the builder grows as needed.
             StringBuilder tpp = new StringBuilder("x", numBytes + 5);
             if (readBitIsMsb)
-                tpp.Append("S" + ((byte)(address | 0x80)).ToString("X2"));
+                tpp.Append("S" + (address | 0x80).ToString("X2"));
             else
-                tpp.Append("S" + (((UInt16)(address) << 1) + 1).ToString("X2"));
+                tpp.Append("S" + ((address << 1) + 1).ToString("X2"));
             tpp.Append(new String('R', numBytes));
             tpp.Append('X');
             string tppStr = tpp.ToString();
@@ -1038,7 +1038,7 @@ namespace LibUFT
                 }
 
                 // Send ONE character to FT_Purge out current command
-                FT_Purge(pHandle, (uint)3);
+                FT_Purge(pHandle, FT_PURGE_RX | FT_PURGE_TX);
                 FT_Write(pHandle, new byte[] { 0x81 }, 1, ref bytesWritten);
 
                 // Wait up to one second for the controller to respond "hello\n"
